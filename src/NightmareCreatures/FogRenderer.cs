@@ -33,7 +33,7 @@ public sealed class FogRenderer : IGpuBackend
 	public static void EnsureAttached()
 	{
 		if ( !FogHack.Enabled ) return;
-		var b = GpuHle.Backend;
+		object? b = GpuHle.Backend;
 		// Any valid RecompOne backend chain is acceptable. Let the original
 		// frame recorder record playerness, then let fog read that tag.
 		for ( int i = 0; i < 5 && b is not null; i++ )

@@ -1,5 +1,4 @@
 using RecompOne;
-using RecompOne.Runtime.Extensions;
 using RecompOne.Runtime.Hle;
 using System.Text.Json;
 

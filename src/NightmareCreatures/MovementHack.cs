@@ -1,6 +1,4 @@
-using recompone.Generated;
 using RecompOne.Runtime.Context;
-using RecompOne.Runtime.Extensions;
 using RecompOne.Runtime.Hardware;
 using RecompOne.Runtime.Hle;
 using RecompOne.Runtime.Memory;

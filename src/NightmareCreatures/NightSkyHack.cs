@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Silk.NET.OpenGL;
 using StbImageSharp;
 using RecompOne.Runtime;
 using RecompOne.Runtime.Context;

@@ -160,7 +160,7 @@ sealed class FrontScreen : IFloatingPanel
         ImGui.PushStyleColor(ImGuiCol.Button, new Vector4(0.13f, 0.12f, 0.115f, 1f));
         ImGui.PushStyleColor(ImGuiCol.ButtonHovered, new Vector4(0.29f, 0.14f, 0.12f, 1f));
         ImGui.PushStyleColor(ImGuiCol.ButtonActive, Accent);
-        ImGui.PushStyleColor(ImGuiCol.NavHighlight, Accent);
+        ImGui.PushStyleColor(ImGuiCol.NavCursor, Accent);
         ImGui.PushStyleVar(ImGuiStyleVar.FrameRounding, 2);
         if (ImGui.Begin("##nightmare-front", ImGuiWindowFlags.NoTitleBar | ImGuiWindowFlags.NoResize
             | ImGuiWindowFlags.NoMove | ImGuiWindowFlags.NoScrollbar | ImGuiWindowFlags.NoCollapse
@@ -177,6 +177,32 @@ sealed class FrontScreen : IFloatingPanel
         ImGui.End();
         ImGui.PopStyleVar();
         ImGui.PopStyleColor(6);
+    }
+
+    // Draws every state of the screen in headless frames, failing on the first one that throws or
+    // draws nothing.
+    public static void VerifyFrames()
+    {
+        VerifyFrame("home", new FrontScreen().Draw);
+        VerifyFrame("mods", new FrontScreen { mods = true, modSettings = new FrontMods() }.Draw);
+        VerifyFrame("about", new FrontScreen { about = true }.Draw);
+        VerifyFrame("building", new FrontScreen { Building = true, Status = "Building the game" }.Draw);
+        VerifyFrame("error", new FrontScreen { Error = "Disc is missing PSX2.EXE" }.Draw);
+    }
+
+    /// <summary>One frame on the current context at 1280x720, with the font atlas built.</summary>
+    internal static void VerifyFrame(string state, Action draw)
+    {
+        var io = ImGui.GetIO();
+        io.DisplaySize = new Vector2(1280, 720);
+        io.DeltaTime = 1f / 60;
+        io.Fonts.GetTexDataAsRGBA32(out IntPtr _, out int _, out int _);
+        ImGui.NewFrame();
+        draw();
+        ImGui.Render();
+        int vertices = ImGui.GetDrawData().TotalVtxCount;
+        if (vertices == 0) throw new InvalidOperationException(state + " drew nothing");
+        Console.WriteLine($"[launcher] screen OK: {state} ({vertices} vertices)");
     }
 
     private void DrawHome()
@@ -228,7 +254,7 @@ sealed class FrontScreen : IFloatingPanel
         float bodyWidth = Math.Min(800, ImGui.GetContentRegionAvail().X - 24);
         ImGui.SetCursorPosX(Math.Max(12, (ImGui.GetContentRegionAvail().X - bodyWidth) / 2));
         if (ImGui.BeginChild("##front-mods", new Vector2(bodyWidth,
-            Math.Max(80, ImGui.GetContentRegionAvail().Y - 58)), ImGuiChildFlags.Border))
+            Math.Max(80, ImGui.GetContentRegionAvail().Y - 58)), ImGuiChildFlags.Borders))
         {
             ImGui.PushItemWidth(Math.Min(360, bodyWidth * 0.55f));
             // modSettings is always set here because mods only becomes true after it is created.

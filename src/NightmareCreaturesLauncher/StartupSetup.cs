@@ -95,6 +95,14 @@ internal sealed class StartupSetup : IFloatingPanel
     File.Move("launcher-setup.json.tmp", Marker, true);
   }
 
+  /// <summary>Draws page 1, page 2 and an error line in headless frames.</summary>
+  public static void Verify()
+  {
+    FrontScreen.VerifyFrame("setup page 1", new StartupSetup().Draw);
+    FrontScreen.VerifyFrame("setup page 2", new StartupSetup { step = 1 }.Draw);
+    FrontScreen.VerifyFrame("setup error", new StartupSetup { error = "Disc is missing PSX2.EXE" }.Draw);
+  }
+
   public void Draw()
   {
     var viewport = ImGui.GetMainViewport();

@@ -1,0 +1,1 @@
+// Host-side stubs compiled with the lifted game. The lift needs none at present.
