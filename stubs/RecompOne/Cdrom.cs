@@ -18,8 +18,8 @@ public readonly record struct DiscTrack(int Number, DiscTrackKind Kind, int Star
 
 public sealed class DiscFs : IDisposable
 {
-    /// <summary>A run of sectors of one size in one image file.</summary>
-    private sealed record Extent(FileStream File, int FirstLba, int Count, int SectorSize);
+    /// <summary>A run of sectors of one size in one image file, from a byte offset.</summary>
+    private sealed record Extent(FileStream File, long Offset, int FirstLba, int Count, int SectorSize);
 
     private readonly List<Extent> extents = [];
     private readonly List<DiscTrack> tracks = [];
@@ -42,7 +42,7 @@ public sealed class DiscFs : IDisposable
                 default:
                     var file = File.OpenRead(path);
                     int size = file.Length % 2352 == 0 && file.Length % 2048 != 0 ? 2352 : 2048;
-                    disc.Add(file, size, [(1, DiscTrackKind.Data, -1, 0)]);
+                    disc.Add(file, [new CueTrack(1, DiscTrackKind.Data, size) { Start = 0 }]);
                     break;
             }
             return disc;
@@ -68,6 +68,13 @@ public sealed class DiscFs : IDisposable
         ReadCue(cue);
     }
 
+    /// <summary>A cue TRACK with its INDEX 00 and 01 positions in its file, in sectors.</summary>
+    private sealed record CueTrack(int Number, DiscTrackKind Kind, int SectorSize)
+    {
+        public int Pregap = -1, Start;
+        public int First => Pregap < 0 ? Start : Pregap;
+    }
+
     private static int Msf(string text)
     {
         var parts = text.Split(':').Select(int.Parse).ToArray();
@@ -78,16 +85,15 @@ public sealed class DiscFs : IDisposable
     {
         var folder = Path.GetDirectoryName(Path.GetFullPath(path))!;
         FileStream? file = null;
-        int size = 2352;
-        var pending = new List<(int Number, DiscTrackKind Kind, int Pregap, int Start)>();
+        var pending = new List<CueTrack>();
         foreach (var raw in File.ReadAllLines(path))
         {
             var line = raw.Trim();
             var match = Regex.Match(line, "^FILE\\s+\"?(.+?)\"?\\s+\\w+$", RegexOptions.IgnoreCase);
             if (match.Success)
             {
-                if (file is not null) Add(file, size, pending);
-                pending.Clear();
+                if (file is not null) Add(file, pending);
+                pending = [];
                 file = File.OpenRead(Path.Combine(folder, match.Groups[1].Value));
                 continue;
             }
@@ -96,29 +102,36 @@ public sealed class DiscFs : IDisposable
             if (words[0].Equals("TRACK", StringComparison.OrdinalIgnoreCase))
             {
                 var mode = words[2].ToUpperInvariant();
-                size = mode.EndsWith("/2048") ? 2048 : 2352;
-                pending.Add((int.Parse(words[1]), mode == "AUDIO" ? DiscTrackKind.Audio : DiscTrackKind.Data, -1, 0));
+                pending.Add(new CueTrack(int.Parse(words[1]), mode == "AUDIO" ? DiscTrackKind.Audio : DiscTrackKind.Data, mode.EndsWith("/2048") ? 2048 : 2352));
             }
             else if (words[0].Equals("INDEX", StringComparison.OrdinalIgnoreCase) && pending.Count > 0)
             {
-                var last = pending[^1];
-                if (int.Parse(words[1]) == 0) last.Pregap = Msf(words[2]);
-                else if (int.Parse(words[1]) == 1) last.Start = Msf(words[2]);
-                pending[^1] = last;
+                if (int.Parse(words[1]) == 0) pending[^1].Pregap = Msf(words[2]);
+                else if (int.Parse(words[1]) == 1) pending[^1].Start = Msf(words[2]);
             }
         }
         if (file is null) throw new InvalidDataException("The cue sheet names no image file");
-        Add(file, size, pending);
+        Add(file, pending);
     }
 
-    /// <summary>Appends one image file; its tracks' positions are relative to the file's start.</summary>
-    private void Add(FileStream file, int size, List<(int Number, DiscTrackKind Kind, int Pregap, int Start)> fileTracks)
+    /// <summary>
+    /// Appends one image file. Its tracks' positions are relative to the file's start, and each track
+    /// runs to the next one's first index, or to the file's end, in its own sector size.
+    /// </summary>
+    private void Add(FileStream file, List<CueTrack> fileTracks)
     {
-        int first = LeadoutLba, count = (int)(file.Length / size);
-        extents.Add(new Extent(file, first, count, size));
-        foreach (var t in fileTracks)
-            tracks.Add(new DiscTrack(t.Number, t.Kind, first + t.Start, first + (t.Pregap < 0 ? t.Start : t.Pregap)));
-        LeadoutLba = first + count;
+        int first = LeadoutLba;
+        long offset = fileTracks.Count == 0 ? 0 : (long)fileTracks[0].First * fileTracks[0].SectorSize;
+        for (int i = 0; i < fileTracks.Count; i++)
+        {
+            var track = fileTracks[i];
+            int count = i + 1 < fileTracks.Count ? fileTracks[i + 1].First - track.First
+                : (int)((file.Length - offset) / track.SectorSize);
+            extents.Add(new Extent(file, offset, first + track.First, count, track.SectorSize));
+            tracks.Add(new DiscTrack(track.Number, track.Kind, first + track.Start, first + track.First));
+            offset += (long)count * track.SectorSize;
+            LeadoutLba = first + track.First + count;
+        }
     }
 
     private Extent Find(int lba) =>
@@ -132,7 +145,7 @@ public sealed class DiscFs : IDisposable
         var sector = new byte[2352];
         lock (extent.File)
         {
-            extent.File.Position = (long)(lba - extent.FirstLba) * extent.SectorSize;
+            extent.File.Position = extent.Offset + (long)(lba - extent.FirstLba) * extent.SectorSize;
             extent.File.ReadExactly(sector, extent.SectorSize == 2048 ? 24 : 0, extent.SectorSize);
         }
         return sector;
@@ -193,10 +206,11 @@ public sealed class DiscFs : IDisposable
 }
 
 /// <summary>The CD drive: the play state the game sets, and raw sector reads.</summary>
-public sealed class CdController(DiscFs fs, IMemory memory)
+public sealed class CdController
 {
     private bool _playing;
     private int _seekLba;
-    public DiscFs Fs => fs;
-    public byte[] ReadRawSector(int lba) => fs.ReadRawSector(lba);
+    public DiscFs Fs { get; }
+    public CdController(DiscFs fs, IMemory memory) => Fs = fs;
+    public byte[] ReadRawSector(int lba) => Fs.ReadRawSector(lba);
 }
