@@ -10,7 +10,8 @@ namespace NightmareCreatures.Tests;
 
 public class DiscTests
 {
-    static (int Code, string Output) Launcher(string home, params string[] args)
+    /// <summary>Runs the launcher as a user would, with its user folder under home.</summary>
+    internal static (int Code, string Output) Launcher(string home, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NightmareCreatures.dll"));
