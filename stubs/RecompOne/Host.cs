@@ -120,6 +120,7 @@ namespace RecompOne.Runtime.Host
             var window = new HostWindow();
             if (ImGui.GetCurrentContext() == 0) ImGui.CreateContext();
             var io = ImGui.GetIO();
+            io.BackendFlags |= ImGuiBackendFlags.RendererHasVtxOffset;
             io.Fonts.AddFontDefault();
             HostFonts.Load(io);
             window.CreateDeviceObjects();

@@ -38,7 +38,8 @@ public static class Runtime
         }) { Name = "recompone-game", IsBackground = true };
         worker.Start();
         window.Loop(() => !worker.IsAlive);
-        worker.Join(1000);
+        // A window closed by the player ends the program, whatever the game thread waits for.
+        if (!worker.Join(1000)) Environment.Exit(0);
     }
 
     public static void Initialize(string title)
