@@ -28,9 +28,8 @@ public static partial class NightSkyHack
         float roll = ((memory.ReadU16(CameraRoll) + 2048 & 0xFFF) - 2048) * turn;
         // The frame is 320x240 at y 0 or 256; its centre is the view axis.
         float centerX = 160, centerY = (y >= 256 ? 256 : 0) + 120;
-        float u = yaw / MathF.Tau % 1f;
-        if (u < 0) u += 1;
-        u *= 0.5f;
+        // Yaw is never negative here, so the remainder is the turn's fraction.
+        float u = yaw / MathF.Tau % 1f * 0.5f;
         SkyPoint Point(float px, float py)
         {
             // Screen offsets in radians at the game's 240-unit projection distance, turned by roll.
