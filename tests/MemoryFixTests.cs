@@ -278,7 +278,7 @@ public class MemoryFixTests
             }
             Assert.Equal((100, 4000), (memory.ReadU16(camera + 0xC8), memory.ReadU16(camera + 0xCC)));
         }
-        finally { Display.WideAspect = 4f / 3f; }
+        finally { Display.WideAspect = 0f; }
     }
 
     [Fact]

@@ -75,6 +75,12 @@ public class RenderTests
             Assert.Equal((0f, 0f, 320f, 0f, 0f, 240f), (a.X, a.Y, b.X, b.Y, c.X, c.Y));
             Assert.Equal((320f, 240f), (recorder.Triangles[1].B.X, recorder.Triangles[1].B.Y));
 
+            // A HUD bar, a fill in off-screen VRAM and the margins with wide aspect off are no frame clear.
+            GpuHle.Backend.DrawRect(new HleRect { X = 10, Y = 200, W = 60, H = 8 }, default);
+            GpuHle.Backend.FillRect(640, 0, 64, 64, 0);
+            GpuHle.Backend.FillDisplayMargins(0, 0, 320, 240, 0);
+            Assert.Equal(2, recorder.Triangles.Count);
+
             memory.WriteU16(0x800D763A, 0x400);
             GpuHle.Backend.FillRect(0, 0, 320, 240, 0);
             Assert.Single(recorder.Images);

@@ -7,14 +7,16 @@ namespace NightmareCreatures;
 public static partial class NightSkyHack
 {
     /// <summary>
-    /// Draws the panorama over a cleared rectangle during gameplay. The panorama is registered once
-    /// per backend. A full turn of camera yaw moves u across one copy of the doubled image, so the
+    /// Draws the panorama over a frame clear during gameplay: a rectangle at x 0, y 0 or 256, at
+    /// least 300x220; any other rectangle is left as it is. The panorama is registered once per
+    /// backend. A full turn of camera yaw moves u across one copy of the doubled image, so the
     /// 320-pixel view never reaches the image's right edge.
     /// </summary>
     public static void AfterClear(int x, int y, int w, int h, IGpuBackend inner)
     {
         var memory = Runtime.Mem;
-        if (!Enabled || w <= 0 || h <= 0 || memory is null || memory.ReadU16(GameplayMode) != 1) return;
+        if (!Enabled || x != 0 || y is not (0 or 256) || w < 300 || h < 220 ||
+            memory is null || memory.ReadU16(GameplayMode) != 1) return;
         if (!ReferenceEquals(_registeredBackend, inner))
         {
             byte[] rgba = CreatePanorama(out int imageWidth);

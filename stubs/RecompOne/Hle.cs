@@ -58,8 +58,8 @@ namespace RecompOne.Runtime.Hle
 
     public static class Display
     {
-        /// <summary>Width over height of the output; 4:3 unless widescreen is chosen.</summary>
-        public static float WideAspect { get; set; } = 4f / 3f;
+        /// <summary>Width over height of the output; 0 (off: 4:3) unless widescreen is chosen.</summary>
+        public static float WideAspect { get; set; }
     }
 }
 
