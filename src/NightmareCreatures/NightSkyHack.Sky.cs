@@ -15,8 +15,7 @@ public static partial class NightSkyHack
     public static void AfterClear(int x, int y, int w, int h, IGpuBackend inner)
     {
         var memory = Runtime.Mem;
-        if (!Enabled || x != 0 || y is not (0 or 256) || w < 300 || h < 220 ||
-            memory is null || memory.ReadU16(GameplayMode) != 1) return;
+        if (!Enabled || !IsFrameClear(x, y, w, h) || memory is null || memory.ReadU16(GameplayMode) != 1) return;
         if (!ReferenceEquals(_registeredBackend, inner))
         {
             byte[] rgba = CreatePanorama(out int imageWidth);
@@ -55,6 +54,9 @@ public static partial class NightSkyHack
         inner.DrawTri(in a, in b, in c, in flags);
         inner.DrawTri(in b, in d, in c, in flags);
     }
+
+    /// <summary>A rectangle at x 0, y 0 or 256, at least 300x220, covers a frame.</summary>
+    private static bool IsFrameClear(int x, int y, int w, int h) => x == 0 && y is 0 or 256 && w >= 300 && h >= 220;
 
     private sealed partial class SkyBackend
     {

@@ -229,7 +229,7 @@ public static partial class NightSkyHack
             // A flat, opaque rect covering most of a frame at x 0, y 0 or 256 counts as a
             // background clear. The pending sky isn't drawn before it, since the rect would paint
             // over it.
-            if (!(!f.Textured && !f.SemiTrans && r.X == 0 && r.Y is 0 or 256 && r.W >= 300 && r.H >= 220))
+            if (!(!f.Textured && !f.SemiTrans && IsFrameClear(r.X, r.Y, r.W, r.H)))
                 DrawPendingSky();
             Inner.DrawRect(r, f);
             // Every flat, opaque rect goes to AfterClear with its bounds after the inner draw.
