@@ -57,6 +57,19 @@ public class MemoryFixTests
             Controller.LeftY = Controller.RightX = 0x80;
             FreeCameraHack.UpdateCamera(memory);
             Assert.Equal((2, -1000), (Read(memory, 0), Read(memory, 4)));
+
+            // Pitch wraps at level: a slight upward look stays, and the stick stops it 0x300 from
+            // level, short of turning over.
+            memory.WriteU16(0x800D7C28, 2);
+            FreeCameraHack.UpdateCamera(memory);
+            memory.WriteU16(0x800D7C28, 1);
+            memory.WriteU16(Camera + 8, 0xFF0);
+            Controller.LeftX = 0x80;
+            FreeCameraHack.UpdateCamera(memory);
+            Assert.Equal(0xFF0, Read(memory, 8));
+            Controller.RightY = 255;
+            for (int frame = 0; frame < 40; frame++) FreeCameraHack.UpdateCamera(memory);
+            Assert.Equal(0x300, Read(memory, 8));
         }
         finally { FreeCameraHack.Reset(); }
     }
@@ -77,6 +90,12 @@ public class MemoryFixTests
             for (int frame = 0; frame < 20; frame++) FreeCameraHack.UpdateCamera(memory);
             Assert.Equal(128, Read(memory, 2));
             Assert.Equal(1000, Read(memory, 0));
+
+            // The free camera then starts where orbit left the camera.
+            FreeCameraHack.Enabled = true;
+            Controller.RightY = 0x80;
+            FreeCameraHack.UpdateCamera(memory);
+            Assert.Equal(128, Read(memory, 2));
         }
         finally { FreeCameraHack.Reset(); }
     }

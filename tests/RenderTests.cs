@@ -210,6 +210,14 @@ public class RenderTests
             var hud = Packet(0x80101000, 0x20404040, 200);
             FogHack.EndHud();
             Assert.Equal(-1, FogHack.TagModelVertex(hud, memory, new HleVertex { X = 200, Y = 20 }, 0, 0).Depth);
+
+            // Gouraud-shaded packets are told apart too, so a world one keeps its own depth
+            // after a screen one.
+            var shaded = Packet(0x80102000, 0x30808080, 40);
+            FogHack.BeginHud();
+            Packet(0x80103000, 0x30404040, 200);
+            FogHack.EndHud();
+            Assert.Equal(101 * 16, FogHack.TagModelVertex(shaded, memory, new HleVertex { X = 51, Y = 21 }, 0, 0).Depth);
         }
         finally { FogHack.Enabled = false; }
     }

@@ -73,6 +73,10 @@ public static class FogHack {
 			0x24 => 7,
 			0x28 => 5,
 			0x2C => 9,
+			0x30 => 6,
+			0x34 => 9,
+			0x38 => 8,
+			0x3C => 12,
 			_ => 0
 		};
 		if (count == 0) return default;

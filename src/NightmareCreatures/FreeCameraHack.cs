@@ -88,6 +88,8 @@ public static class FreeCameraHack
         if (OrbitEnabled && !Enabled)
         {
             if (!_orbitWasActive) { _orbitYawOffset = 0; _orbitPitchOffset = 0; _orbitWasActive = true; }
+            // Dropping the free camera seed makes it start from wherever orbit leaves the camera.
+            _initialized = false;
             UpdateOrbit(memory);
             return;
         }
@@ -117,8 +119,9 @@ public static class FreeCameraHack
         // the move is refused, and _y is written back as read.
         if (HasValidCellLookup(memory, cell_check_x, cell_check_z)) { _x = next_x; _z = next_z; }
         _yaw = WrapAngle(_yaw + lookHorizontal * RotationSpeed * RightHorizontalScale);
-        // Pitch stays in 0x100..0xF00, never within 256 units of 0.
-        _pitch = Math.Clamp(_pitch + lookVertical * RotationSpeed * RightVerticalScale, 0x100, 0xF00);
+        // Pitch is signed around level (0) and stays within 0x300 of it, 256 units short of looking
+        // straight up or down, so the view never turns over.
+        _pitch = WrapAngle(Math.Clamp((_pitch + 0x800) % 0x1000 - 0x800 + lookVertical * RotationSpeed * RightVerticalScale, -0x300, 0x300));
         WriteAngle(memory, CameraBlock + 8, _pitch);
         WriteAngle(memory, CameraBlock + 10, _yaw);
         WriteAngle(memory, CameraBlock + 12, _roll);
