@@ -22,6 +22,7 @@ public class ModTests
     public void VerifyModSettingsLoadsEveryBundledModAndDisposeUnloadsThem()
     {
         using var folder = new TestFolder();
+        using (var none = new FrontMods()) none.Verify();
         CopyMods(folder);
         var output = new StringWriter();
         var console = Console.Out;
@@ -39,6 +40,8 @@ public class ModTests
         Directory.CreateDirectory(folder["mods/broken"]);
         File.WriteAllText(folder["mods/broken/mod.json"], """{ "id": "broken", "name": "Broken", "description": "Does not compile." }""");
         File.WriteAllText(folder["mods/broken/Broken.cs"], "public sealed class Broken : RecompOne.Runtime.Modding.IMod {");
+        Directory.CreateDirectory(folder["mods/bare"]);
+        File.WriteAllText(folder["mods/bare/mod.json"], """{ "id": "bare", "name": "Bare" }""");
         using var broken = new FrontMods();
         var error = Assert.Throws<InvalidOperationException>(broken.Verify);
         Assert.Equal("broken: Unable to compile settings. See launcher log.", error.Message);

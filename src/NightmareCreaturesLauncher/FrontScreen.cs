@@ -29,23 +29,27 @@ sealed class FrontMods : IDisposable
     {
         Assembly.Load("System.IO.Compression");
         Assembly.Load("System.IO.Compression.ZipFile");
-        // Sorting gives a stable list order regardless of file system enumeration.
-        foreach (string module in Directory.GetFiles("mods", "mod.json", SearchOption.AllDirectories).Order())
+        // Sorting gives a stable list order regardless of file system enumeration. With no mods
+        // folder the list stays empty.
+        foreach (string module in (Directory.Exists("mods") ? Directory.GetFiles("mods", "mod.json", SearchOption.AllDirectories) : []).Order())
         {
-            // A mod.json missing id, name or description makes GetProperty throw, which aborts the
-            // whole constructor.
-            using var document = JsonDocument.Parse(File.ReadAllText(module));
-            var root = document.RootElement;
-            string id = root.GetProperty("id").GetString()!;
-            if (id == "nightmare-custom-music") continue;
-            items.Add(new Item
+            // A malformed mod.json, or one missing id, name or description, skips only that mod.
+            try
             {
-                Id = id,
-                Name = root.GetProperty("name").GetString()!,
-                Description = root.GetProperty("description").GetString()!,
-                Path = Path.GetDirectoryName(module)!,
-                Enabled = RecompOne.Runtime.Runtime.View.GetBool("mods." + id + ".enabled", false)
-            });
+                using var document = JsonDocument.Parse(File.ReadAllText(module));
+                var root = document.RootElement;
+                string id = root.GetProperty("id").GetString()!;
+                if (id == "nightmare-custom-music") continue;
+                items.Add(new Item
+                {
+                    Id = id,
+                    Name = root.GetProperty("name").GetString()!,
+                    Description = root.GetProperty("description").GetString()!,
+                    Path = Path.GetDirectoryName(module)!,
+                    Enabled = RecompOne.Runtime.Runtime.View.GetBool("mods." + id + ".enabled", false)
+                });
+            }
+            catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException) { }
         }
     }
 

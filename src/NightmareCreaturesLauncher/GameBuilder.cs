@@ -46,7 +46,7 @@ static class GameBuilder
         Add(Path.GetFullPath(disc)); Add(bios);
         // Disc images are fingerprinted by name, size and modification time, not content. Sorting
         // keeps the hash stable whatever the enumeration order.
-        foreach (var f in Directory.EnumerateFiles(Path.GetDirectoryName(disc)!).Order())
+        foreach (var f in Directory.EnumerateFiles(Path.GetDirectoryName(Path.GetFullPath(disc))!).Order())
             if (new[] { ".cue", ".bin", ".chd", ".iso", ".img" }.Contains(Path.GetExtension(f).ToLowerInvariant()))
             {
                 var i = new FileInfo(f); Add(i.FullName); Add(i.Length.ToString()); Add(i.LastWriteTimeUtc.Ticks.ToString());
