@@ -111,13 +111,13 @@ public static class FreeCameraHack
         float sin = MathF.Sin(yaw), cos = MathF.Cos(yaw);
         // At yaw 0 strafe moves +x and forward moves -z; full forward alone at Speed 100 moves 5
         // units.
-        float next_x = _x + (cos * strafe + sin * forward) * scale;
-        float next_z = _z + (sin * strafe - cos * forward) * scale;
-        int cell_check_x = (int)MathF.Round(next_x);
-        int cell_check_z = (int)MathF.Round(next_z);
+        float nextX = _x + (cos * strafe + sin * forward) * scale;
+        float nextZ = _z + (sin * strafe - cos * forward) * scale;
+        int cellCheckX = (int)MathF.Round(nextX);
+        int cellCheckZ = (int)MathF.Round(nextZ);
         // x and z move only when the target stays on the cell grid; rotation still applies when
         // the move is refused, and _y is written back as read.
-        if (HasValidCellLookup(memory, cell_check_x, cell_check_z)) { _x = next_x; _z = next_z; }
+        if (HasValidCellLookup(memory, cellCheckX, cellCheckZ)) { _x = nextX; _z = nextZ; }
         _yaw = WrapAngle(_yaw + lookHorizontal * RotationSpeed * RightHorizontalScale);
         // Pitch is signed around level (0) and stays within 0x300 of it, 256 units short of looking
         // straight up or down, so the view never turns over.
@@ -189,9 +189,9 @@ public static class FreeCameraHack
         if (!_orbitInitialized || playerPointer != _orbitTargetPointer)
         {
             var dx = (double)currentX - modelX;
-            var middle = (double)currentY - focusY;
+            var dy = (double)currentY - focusY;
             var dz = (double)currentZ - modelZ;
-            var radius = Math.Sqrt(dx * dx + middle * middle + dz * dz);
+            var radius = Math.Sqrt(dx * dx + dy * dy + dz * dz);
             // Radius must be 100..8192 units; a camera directly above the target (horizontal
             // radius under 1) is also refused.
             if (!double.IsFinite(radius) || radius < 100 || radius > 8192)
@@ -208,7 +208,7 @@ public static class FreeCameraHack
             // Atan2(dx, dz) pairs with Sin for x and Cos for z below, so zero offsets reproduce
             // the seeded position unless clamped.
             _orbitBaseAzimuth = (float)Math.Atan2(dx, dz);
-            _orbitBaseElevation = (float)Math.Atan2(middle, horizontalRadius);
+            _orbitBaseElevation = (float)Math.Atan2(dy, horizontalRadius);
             _orbitBaseRadius = (float)radius;
             _orbitYawOffset = 0;
             _orbitPitchOffset = 0;

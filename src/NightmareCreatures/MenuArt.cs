@@ -168,7 +168,7 @@ public static class MenuArt
             {
                 // Triangle bounds are inclusive texels, so the vertex at the maximum U or V is
                 // moved one texel further to reach the far edge of that texel before mapping.
-                HleVertex Hr(HleVertex v)
+                HleVertex MapInclusive(HleVertex v)
                 {
                     if (v.U == u1)
                     {
@@ -183,9 +183,9 @@ public static class MenuArt
                     return Map(v);
                 }
 
-                var ma = Hr(a);
-                var mb = Hr(b);
-                var mc = Hr(c);
+                var ma = MapInclusive(a);
+                var mb = MapInclusive(b);
+                var mc = MapInclusive(c);
                 var flags = Flags(f);
                 Inner.DrawTri(in ma, in mb, in mc, in flags);
                 return;

@@ -96,19 +96,19 @@ public static class ViewCullingHack
         // Half-width of the view at unit depth. At 4:3 this is 160 / 240 = 0.667, and at 16:9 it
         // is 213.3 / 240 = 0.889. The height is fixed at ±0.5.
         double horizontal = Math.Max(160d, 120d * aspect) / 240d;
-        double shearPitch = Math.Sin(pitch), cosPitch = Math.Cos(pitch);
-        double shearYaw = Math.Sin(yaw), cosYaw = Math.Cos(yaw);
+        double sinPitch = Math.Sin(pitch), cosPitch = Math.Cos(pitch);
+        double sinYaw = Math.Sin(yaw), cosYaw = Math.Cos(yaw);
         double sinRoll = Math.Sin(roll), cosRoll = Math.Cos(roll);
         double worst = 0;
         foreach (double x in new[] { -horizontal, horizontal })
             foreach (double y in new[] { -0.5, 0.5 })
             {
-                double height = cosPitch * y + shearPitch;
-                double forward = cosPitch - shearPitch * y;
-                double unrolledX = cosRoll * (cosYaw * x - shearYaw * forward) + sinRoll * height;
-                double unrolledForward = shearYaw * x + cosYaw * forward;
-                double right = cosYaw * unrolledX + shearYaw * unrolledForward;
-                double depth = -shearYaw * unrolledX + cosYaw * unrolledForward;
+                double height = cosPitch * y + sinPitch;
+                double forward = cosPitch - sinPitch * y;
+                double unrolledX = cosRoll * (cosYaw * x - sinYaw * forward) + sinRoll * height;
+                double unrolledForward = sinYaw * x + cosYaw * forward;
+                double right = cosYaw * unrolledX + sinYaw * unrolledForward;
+                double depth = -sinYaw * unrolledX + cosYaw * unrolledForward;
                 // When a corner sits at or behind the eye, no half-angle can bound it, and PI
                 // means "expand fully".
                 if (depth <= 0) return Math.PI;
