@@ -90,7 +90,7 @@ public sealed class CddaPlayback : IDisposable
                 feed = cd.Fs.Tracks.Last(t =>
                     t.StartLba <= feed && t.Kind == DiscTrackKind.Audio).StartLba;
             byte[] raw = cd.ReadRawSector(feed++);
-            for (int i = 0; i < 588; i++)
+            for (int i = 0; i < block.Length; i++)
             {
                 int o = i * 4;
                 // Packs one little-endian stereo frame per int, with the first channel in the low
@@ -98,7 +98,7 @@ public sealed class CddaPlayback : IDisposable
                 block[i] = raw[o] | (raw[o + 1] << 8) | (raw[o + 2] << 16) |
                     (raw[o + 3] << 24);
             }
-            XaAudio.PushFrames(block, 588, 44100);
+            XaAudio.PushFrames(block, block.Length, 44100);
         }
     }
 

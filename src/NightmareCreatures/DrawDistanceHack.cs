@@ -45,8 +45,8 @@ public static class DrawDistanceHack
     public static uint AllocatePacketBuffer(PSMemory mem, uint page, bool quad)
     {
         int index = RenderPageIndex(page);
-        uint address = (uint)(-2143289344 + index * 1048576 + (quad ? 524288 : 0));
-        uint bytes = (uint)(quad ? 426036 : 327720);
+        uint address = 0x80400000u + (uint)(index * 1048576 + (quad ? 524288 : 0));
+        uint bytes = quad ? 426036u : 327720u;
         for (uint i = 0; i < bytes; i += 4)
             mem.WriteU32(address + i, 0);
         Console.Error.WriteLine(
@@ -55,17 +55,17 @@ public static class DrawDistanceHack
         return address;
     }
 
-    public static uint ModelTriangleItemLimit => Enabled ? 4096u : 1024u;
+    public static uint ModelTriangleItemLimit => Enabled ? MaxModelTriangleItems : 1024u;
     /// <summary>
     /// 0x80340000 plus 196608 bytes per page, so four pages end at 0x80400000.
     /// </summary>
     public static uint ModelTriangleBuffer(uint page)
-        => (uint)(-2144075776 + RenderPageIndex(page) * 196608);
+        => 0x80340000u + (uint)(RenderPageIndex(page) * 196608);
 
-    public static uint ModelQuadItemLimit => Enabled ? 2048u : 512u;
+    public static uint ModelQuadItemLimit => Enabled ? MaxModelQuadItems : 512u;
 
     public static uint ModelQuadBuffer(uint page)
-        => (uint)(-2144993280 + RenderPageIndex(page) * 131072);
+        => 0x80260000u + (uint)(RenderPageIndex(page) * 131072);
 
     /// <summary>
     /// Pages get indices in first-seen order. A fifth distinct page throws.
@@ -121,14 +121,14 @@ public static class DrawDistanceHack
         // Each cell has 8 bytes of coordinates. An address below the base wraps to a huge offset
         // and then throws in CoordinateIndex.
         uint offset = address - CellCoordinatesBase;
-        if (offset < 50u * 8u) mem.WriteU32(address, value);
+        if (offset < OriginalCellLimit * 8u) mem.WriteU32(address, value);
         else ExtraCellCoordinates[CoordinateIndex(offset)] = value;
     }
 
     public static uint ReadCellCoordinate(PSMemory mem, uint address)
     {
         uint offset = address - CellCoordinatesBase;
-        return offset < 50u * 8u
+        return offset < OriginalCellLimit * 8u
             ? mem.ReadU32(address) : ExtraCellCoordinates[CoordinateIndex(offset)];
     }
 
@@ -145,7 +145,7 @@ public static class DrawDistanceHack
         // maps to 1.
         if (offset >= MaxCellLimit * 8u || (offset & 3) != 0)
             throw new IndexOutOfRangeException($"Scenery coordinate offset 0x{offset:X} exceeds buffer");
-        return (int)((offset - 50u * 8u) / 4u);
+        return (int)((offset - OriginalCellLimit * 8u) / 4u);
     }
 
     /// <summary>

@@ -133,11 +133,11 @@ public static class FreeCameraHack
     public static void CenterGamepadSticks(CpuContext context, IMemory memory)
     {
         if ((!Enabled && !OrbitEnabled) || !IsPlayerCamera(memory)) return;
-        var player = (short)memory.ReadU16((uint)(context.GP + 0x23A));
+        var player = (short)memory.ReadU16(context.GP + 0x23A);
         // The unsigned compare also rejects negative indices, so only players 0 and 1 are touched.
         if ((ushort)player > 1) return;
         // Records are 34 bytes apart; 0x80 is the centred value (Axis(0x80) is 0).
-        uint input = (uint)(-0x7FF70E40 + player * 34);
+        uint input = 0x8008F1C0u + (uint)(player * 34);
         memory.WriteU8(input + 4, 0x80); memory.WriteU8(input + 5, 0x80);
         // In orbit mode bytes 6 and 7 are left as the game wrote them.
         if (Enabled) { memory.WriteU8(input + 6, 0x80); memory.WriteU8(input + 7, 0x80); }
@@ -254,9 +254,9 @@ public static class FreeCameraHack
         if (!accepted) return;
         _orbitYawOffset = yaw;
         _orbitPitchOffset = pitch;
-        memory.WriteU16(CameraBlock, (ushort)(short)MathF.Round(x));
+        memory.WriteU16(CameraBlock, (ushort)(short)x);
         memory.WriteU16(CameraBlock + 2, (ushort)(short)MathF.Round(y));
-        memory.WriteU16(CameraBlock + 4, (ushort)(short)MathF.Round(z));
+        memory.WriteU16(CameraBlock + 4, (ushort)(short)z);
         // Angles are recomputed from the camera's offset to the focus point; roll is not written
         // in orbit mode.
         var shotPitch = MathF.Atan2(y - focusY, horizontal);
@@ -299,5 +299,5 @@ public static class FreeCameraHack
     /// A value that rounds to 4096 is clamped to 4095 rather than wrapping to 0.
     /// </summary>
     private static void WriteAngle(IMemory memory, uint address, float angle) =>
-        memory.WriteU16(address, (ushort)(Math.Clamp((int)MathF.Round(angle), 0, 0x0FFF) & 0x0FFF));
+        memory.WriteU16(address, (ushort)Math.Clamp((int)MathF.Round(angle), 0, 0x0FFF));
 }

@@ -91,8 +91,8 @@ internal sealed class StartupSetup : IFloatingPanel
     ConfigManager.SaveGame();
     // The marker is written last through a temp file and a move, so a crash before this point
     // reruns setup.
-    File.WriteAllText("launcher-setup.json.tmp", JsonSerializer.Serialize(new { version = 1 }));
-    File.Move("launcher-setup.json.tmp", Marker, true);
+    File.WriteAllText(Marker + ".tmp", JsonSerializer.Serialize(new { version = 1 }));
+    File.Move(Marker + ".tmp", Marker, true);
   }
 
   /// <summary>Draws page 1, page 2 and an error line in headless frames.</summary>
