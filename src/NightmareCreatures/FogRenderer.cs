@@ -60,8 +60,7 @@ public sealed class FogRenderer : IGpuBackend
 			}
 			var t = b.GetType();
 			// Walks the chain through a field or property named Inner, at most five levels deep.
-			object? next = t.GetField( "Inner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic )?.GetValue( b ) ?? t.GetProperty( "Inner" )?.GetValue( b );
-			b = next;
+			b = t.GetField( "Inner", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic )?.GetValue( b ) ?? t.GetProperty( "Inner" )?.GetValue( b );
 		}
 	}
 	static void AttachTagger()

@@ -1,11 +1,3 @@
-using Silk.NET.Windowing;
-using Silk.NET.Maths;
-using Silk.NET.OpenGL;
-using ImGuiNET;
-using NativeFileDialogNET;
-using System.Numerics;
-using System.Text.Json;
-
 namespace NightmareCreatures {
     /// <summary>
     /// Lets callers read and replace the wrapped backend without knowing the wrapper's concrete

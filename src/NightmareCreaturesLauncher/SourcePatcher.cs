@@ -31,8 +31,7 @@ internal static class SourcePatcher
     if (n != expected) throw new InvalidDataException($"Lift changed: {old} ({n}, expected {expected}). Cache was not saved.");
     // A MatchEvaluator inserts the replacement as-is, so a '$' in patch text is never read as a
     // group substitution.
-    var result = re.Replace(body, _ => replacement);
-    return result;
+    return re.Replace(body, _ => replacement);
   }
 
   private static string Function(string source, string name, Func<string, string> patch)
@@ -45,9 +44,7 @@ internal static class SourcePatcher
     // boundary and throws here.
     var end = source.IndexOf("    [System.Runtime.CompilerServices.MethodImpl", start, StringComparison.Ordinal);
     if (end < 0) throw new InvalidDataException("Missing function boundary " + name);
-    var body = patch(source[start..end]);
-    var result = source[..start] + body + source[end..];
-    return result;
+    return source[..start] + patch(source[start..end]) + source[end..];
   }
 
   /// <summary>Insert a launcher hook after a selected function's prologue, or before its return.</summary>
